@@ -65,8 +65,8 @@ public sealed class NorApi
 
     public Uri BaseUri { get; }
 
-    public async Task<Pairing> CreatePairingAsync(string installationId, CancellationToken ct) =>
-        await FetchAsync<Pairing>("api/pairings", null, ct,
+    public Task<Pairing> CreatePairingAsync(string installationId, CancellationToken ct) =>
+        FetchAsync<Pairing>("api/pairings", null, ct,
             JsonContent.Create(new { installationId, platform = "windows" }, options: Json));
 
     /// <summary>Null while the phone has not confirmed, the device token once it has.</summary>
