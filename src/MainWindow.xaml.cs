@@ -208,6 +208,7 @@ public partial class MainWindow : Window
             StopPlayback();
             LocalStore.ClearSession();
             _token = null;
+            _playlist = null;
             _playlists = [];
             _channels = [];
             _ = StartPairingAsync("Pristup uklonjen. Povežite uređaj ponovo skeniranjem QR koda.");
@@ -495,9 +496,14 @@ public partial class MainWindow : Window
 
     private void StartMedia(string url)
     {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri))
+        {
+            VideoStatus.Text = "Adresa ovog kanala nije ispravna.";
+            return;
+        }
         ThreadPool.QueueUserWorkItem(_ =>
         {
-            using var media = new LvMedia(_libVlc, new Uri(url));
+            using var media = new LvMedia(_libVlc, uri);
             media.AddOption(":network-caching=1500");
             _player.Play(media);
         });
