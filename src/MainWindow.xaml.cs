@@ -15,7 +15,7 @@ public partial class MainWindow : Window
 {
     private const string AllCategories = "Sve";
 
-    private readonly NorApi _api;
+    private readonly ApiClient _api;
     private readonly string _installationId;
     private readonly Settings _settings;
     private readonly LibVLC _libVlc;
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     public MainWindow(string[] args)
     {
         InitializeComponent();
-        _api = new NorApi(AppInfo.ApiBaseUrl(args));
+        _api = new ApiClient(AppInfo.ApiBaseUrl(args));
         _installationId = LocalStore.InstallationId();
         _settings = LocalStore.LoadSettings();
 

@@ -56,12 +56,12 @@ public sealed class ApiFailure : Exception
 /// <summary>
 /// The CALRALIA service: pairing, the access check, playlists and their lists, EPG and releases.
 /// </summary>
-public sealed class NorApi
+public sealed class ApiClient
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http = new();
 
-    public NorApi(string baseUrl) => BaseUri = new Uri(baseUrl.TrimEnd('/') + "/");
+    public ApiClient(string baseUrl) => BaseUri = new Uri(baseUrl.TrimEnd('/') + "/");
 
     public Uri BaseUri { get; }
 

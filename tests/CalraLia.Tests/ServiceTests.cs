@@ -11,12 +11,12 @@ public sealed class ServiceFixture : IAsyncLifetime
     private readonly WebApplication _server =
         CalraliaServer.Service.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
 
-    public NorApi Api { get; private set; } = null!;
+    public ApiClient Api { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
         await _server.StartAsync();
-        Api = new NorApi(AppInfo.ApiBaseUrl(["--api=" + _server.Urls.First()]));
+        Api = new ApiClient(AppInfo.ApiBaseUrl(["--api=" + _server.Urls.First()]));
     }
 
     public async Task DisposeAsync() => await _server.DisposeAsync();
@@ -24,7 +24,7 @@ public sealed class ServiceFixture : IAsyncLifetime
 
 public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
-    private NorApi Api => service.Api;
+    private ApiClient Api => service.Api;
 
     /// <summary>Pairs as the window and the owner's phone do, and gives the device token.</summary>
     private async Task<string> PairAsync()
@@ -56,7 +56,7 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var failure = await Assert.ThrowsAsync<ApiFailure>(() => new NorApi($"http://127.0.0.1:{port}").PlaylistsAsync("t"));
+        var failure = await Assert.ThrowsAsync<ApiFailure>(() => new ApiClient($"http://127.0.0.1:{port}").PlaylistsAsync("t"));
         Assert.Null(failure.StatusCode);
     }
 
