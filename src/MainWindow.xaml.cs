@@ -77,10 +77,10 @@ public partial class MainWindow : Window
         Video.Loaded += (_, _) =>
         {
             Video.MediaPlayer = _player;
-            Dispatcher.BeginInvoke(() => BlackenVideoHost(), System.Windows.Threading.DispatcherPriority.Loaded);
+            Dispatcher.BeginInvoke(() => BlackenVideoHost(), DispatcherPriority.Loaded);
         };
         VideoFrame.SizeChanged += (_, _) =>
-            Dispatcher.BeginInvoke(() => BlackenVideoHost(), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(() => BlackenVideoHost(), DispatcherPriority.Background);
 
         _osdTimer.Tick += (_, _) =>
         {
@@ -912,7 +912,7 @@ public partial class MainWindow : Window
             || host.Handle == IntPtr.Zero)
         {
             if (attempt < 40)
-                Dispatcher.BeginInvoke(() => BlackenVideoHost(attempt + 1), System.Windows.Threading.DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(() => BlackenVideoHost(attempt + 1), DispatcherPriority.Background);
             return;
         }
         nint black = NativeMethods.GetStockObject(NativeMethods.BlackBrush);
