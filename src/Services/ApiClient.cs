@@ -36,10 +36,7 @@ public sealed record EpgProgram(string Title, string StartsAt, string EndsAt)
         // Accepts Unix seconds, or text with the time at characters 11 to 16. For
         // "2024-05-01T18:30:00" this gives "18:30". Shorter text is shown as it stands.
         if (long.TryParse(value, out var n))
-        {
-            var t = DateTimeOffset.FromUnixTimeSeconds(n).ToLocalTime();
-            return t.ToString("HH:mm");
-        }
+            return DateTimeOffset.FromUnixTimeSeconds(n).ToLocalTime().ToString("HH:mm");
         return value is { Length: >= 16 } s ? s[11..16] : (value ?? "");
     }
 }
